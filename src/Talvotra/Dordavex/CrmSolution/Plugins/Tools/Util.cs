@@ -278,7 +278,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             return !EqualsString(value1, value2);
         }
 
-        public static bool ChangedOptionSetAttributeValue(Entity target1, Entity target2, string attributeName)
+        public static bool ChangedOptionSetAttributeValue(this Entity target1, Entity target2, string attributeName)
         {
             var value1 = GetOptionSetAttributeValue(target1, attributeName);
             var value2 = GetOptionSetAttributeValue(target2, attributeName);
@@ -809,7 +809,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
         /// is stored as a string in "new_numberabsolute". The first call for a new key creates the
         /// row with 1. Later calls return the stored value + 1, for example "41" gives 42.
         /// </summary>
-        public static int GetNumber(IOrganizationService crmService, string objectName, string relativeName)
+        public static int GetNumber(IOrganizationService crmService, string objectName, string relativeName = null)
         {
             int number = 1;
             //захват запись из таблицы Нумераций для чтения
