@@ -20,9 +20,8 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tests
     /// system's script (the stand-in under stubs/) turning it into a document. Both steps are
     /// private and joined by ExportQuote, whose service can't be constructed here.
     /// </summary>
-    public class IntegrationTests
+    public class IntegrationTests : CrmTest
     {
-        private readonly IXrmFakedContext context = Host.Build();
         private readonly Guid quoteId = Guid.NewGuid();
 
         static IntegrationTests()
@@ -44,13 +43,12 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tests
             }
         }
 
-        private XDocument QuoteXml() => Call<XDocument>("CreateXMLForQuote", context.GetOrganizationService(), quoteId);
+        private XDocument QuoteXml() => Call<XDocument>("CreateXMLForQuote", service, quoteId);
 
         private static string Macro(XElement node, string name) => (string)node.Elements("Macro").Single(m => (string)m.Attribute("Name") == name).Attribute("Value");
 
         private void SeedQuote()
         {
-            static Label L(string text) => new Label(new LocalizedLabel(text, 1049), new[] { new LocalizedLabel(text, 1049) });
             static PicklistAttributeMetadata Options(string name, string label) => new PicklistAttributeMetadata { LogicalName = name, OptionSet = new OptionSetMetadata(new OptionMetadataCollection { new OptionMetadata(L(label), 100000000) }) };
             var metadata = new EntityMetadata { LogicalName = "quote" };
             var plain = "quoteid customerid opportunityid quotenumber new_book_name new_count_of_pages new_circulation new_format_of_page new_format_of_page_other new_count_of_pictures new_paper_type new_paper_type_other";

@@ -13,20 +13,8 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tests
     /// <summary>
     /// The four plug-in steps run as the host registers them (example/Host.cs), and the settings.
     /// </summary>
-    public class PluginTests
+    public class PluginTests : CrmTest
     {
-        private readonly IXrmFakedContext context = Host.Build();
-        private readonly IOrganizationService service;
-
-        public PluginTests()
-        {
-            service = context.GetOrganizationService();
-        }
-
-        private Entity Get(string entity, Guid id) => service.Retrieve(entity, id, new ColumnSet(true));
-
-        private Entity[] All(string entity) => service.RetrieveMultiple(new QueryExpression(entity) { ColumnSet = new ColumnSet(true) }).Entities.ToArray();
-
         private static Exception Fails(Action action) => Assert.ThrowsAny<InvalidPluginExecutionException>(action);
 
         // Job 1: dispatch

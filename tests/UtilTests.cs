@@ -18,20 +18,8 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tests
     /// <summary>
     /// The helper library's purposes, on the in-memory CRM's organization service.
     /// </summary>
-    public class UtilTests
+    public class UtilTests : CrmTest
     {
-        private readonly IXrmFakedContext context = Host.Build();
-        private readonly IOrganizationService service;
-
-        public UtilTests()
-        {
-            service = context.GetOrganizationService();
-        }
-
-        private Entity Get(string entity, Guid id) => service.Retrieve(entity, id, new ColumnSet(true));
-
-        private Entity[] All(string entity) => service.RetrieveMultiple(new QueryExpression(entity) { ColumnSet = new ColumnSet(true) }).Entities.ToArray();
-
         private Entity[] Contacts(int count)
         {
             var contacts = Enumerable.Range(1, count).Select(i => new Entity("contact", Guid.NewGuid()) { ["lastname"] = "c" + i, ["firstname"] = i % 2 == 0 ? "even" : "odd" }).ToArray();
@@ -138,7 +126,6 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tests
         [Fact]
         public void LabelsComeFromMetadata()
         {
-            static Label L(string text) => new Label(new LocalizedLabel(text, 1049), new[] { new LocalizedLabel(text, 1049) });
             var quote = new EntityMetadata { LogicalName = "quote" };
             quote.SetAttributeCollection(new AttributeMetadata[]
             {
