@@ -5,11 +5,9 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Xml.Linq;
-using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Extensions;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
-using Talvotra.Dordavex.CrmSolution.Example;
 using Talvotra.Dordavex.CrmSolution.Plugins.Tools;
 using Xunit;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Query;
 using Talvotra.Dordavex.CrmSolution.Example;
 using Talvotra.Dordavex.CrmSolution.Plugins.Tools;
 using Xunit;

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Extensions;
 using FakeXrmEasy.Plugins;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
-using Talvotra.Dordavex.CrmSolution.Example;
 using Talvotra.Dordavex.CrmSolution.Plugins.Tools;
 using Xunit;
 
