@@ -357,12 +357,12 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
         private static byte[] GenerateQuoteDoc(XDocument doc, string connStr)
         {
             var step = "";
+            // Separate GUIDs keep concurrent exports from sharing files; C:\temp must already
+            // exist on the server.
+            var inputFile = "C:\\temp\\InputData" + Guid.NewGuid().ToString() + ".xml";
+            var outFile = "C:\\temp\\OutputDocumentName" + Guid.NewGuid().ToString() + ".xml";
             try
             {
-                // Separate GUIDs keep concurrent exports from sharing files; C:\temp must already
-                // exist on the server.
-                var inputFile = "C:\\temp\\InputData" + Guid.NewGuid().ToString() + ".xml";
-                var outFile = "C:\\temp\\OutputDocumentName" + Guid.NewGuid().ToString() + ".xml";
 
 
                 step = "Сохранение файла с XML";
@@ -393,8 +393,6 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 step = "чтенине doc файла";
                 var doc1 = File.ReadAllBytes(outFile);
 
-                // The temp files are deleted only on success; if any earlier stage fails they are
-                // left behind.
                 step = "удаление файлов";
                 File.Delete(inputFile);
                 File.Delete(outFile);
@@ -414,6 +412,12 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 }
 
                 throw new Exception(errorMessage);
+            }
+            finally
+            {
+                // The temp files also go when a stage fails.
+                if (File.Exists(inputFile)) File.Delete(inputFile);
+                if (File.Exists(outFile)) File.Delete(outFile);
             }
         }
 
@@ -442,7 +446,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                     note["objectid"] = new EntityReference("quote", quoteId);
                     note["subject"] = "Коммерческое предложение";
                     note["documentbody"] = doc64;
-                    note["mimetype"] = "application\\ms-word";
+                    note["mimetype"] = "application/msword";
                     note["notetext"] = $"Коммерческое предложение от {DateTime.Now.ToString("dd.MM.yyyy HH:mm")}";
                     // The filename carries only the date, so several exports on the same day share
                     // a name; each one is still a separate note.
