@@ -587,11 +587,11 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             // Also returns options that are not yet published.
             reqField.RetrieveAsIfPublished = true;
 
-            RetrieveAttributeResponse JobStatusResp = (RetrieveAttributeResponse)service.Execute(reqField);
-            StatusAttributeMetadata JobStatus = (StatusAttributeMetadata)JobStatusResp.AttributeMetadata;
+            RetrieveAttributeResponse response = (RetrieveAttributeResponse)service.Execute(reqField);
+            StatusAttributeMetadata statusAttributeMetadata = (StatusAttributeMetadata)response.AttributeMetadata;
 
             var result = new Dictionary<int, Tuple<string, int>>();
-            foreach (StatusOptionMetadata opt in JobStatus.OptionSet.Options)
+            foreach (StatusOptionMetadata opt in statusAttributeMetadata.OptionSet.Options)
             {
                 // Each status reason is paired with the state value it belongs to, so callers can
                 // build a valid SetStateRequest.
@@ -608,11 +608,11 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             reqField.LogicalName = "statecode";
             reqField.RetrieveAsIfPublished = true;
 
-            RetrieveAttributeResponse JobStatusResp = (RetrieveAttributeResponse)service.Execute(reqField);
-            StateAttributeMetadata JobState = (StateAttributeMetadata)JobStatusResp.AttributeMetadata;
+            RetrieveAttributeResponse response = (RetrieveAttributeResponse)service.Execute(reqField);
+            StateAttributeMetadata stateAttributeMetadata = (StateAttributeMetadata)response.AttributeMetadata;
 
             var result = new Dictionary<int, string>();
-            foreach (StateOptionMetadata opt in JobState.OptionSet.Options)
+            foreach (StateOptionMetadata opt in stateAttributeMetadata.OptionSet.Options)
             {
                 result.Add(opt.Value.Value, opt.Label.UserLocalizedLabel.Label);
             }
@@ -726,7 +726,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             req.State = new OptionSetValue(1);
             req.Status = new OptionSetValue(statuscode);
 
-            SetStateResponse response = (SetStateResponse)service.Execute(req);
+            service.Execute(req);
         }
 
         public static void DeactivateRecord(this IOrganizationService service, Entity record, int statecode, int statuscode)
@@ -736,7 +736,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             req.State = new OptionSetValue(statecode);
             req.Status = new OptionSetValue(statuscode);
 
-            SetStateResponse response = (SetStateResponse)service.Execute(req);
+            service.Execute(req);
         }
 
         /// <summary>
@@ -750,7 +750,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             req.State = new OptionSetValue(1);
             req.Status = new OptionSetValue(2);
 
-            SetStateResponse response = (SetStateResponse)service.Execute(req);
+            service.Execute(req);
         }
 
         /// <summary>
@@ -786,7 +786,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 Revokee = principal,
                 Target = target
             };
-            var revoked = (RevokeAccessResponse)service.Execute(ra);
+            service.Execute(ra);
         }
 
         //Выдача прав на доступ к объекту
@@ -801,7 +801,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 },
                 Target = target
             };
-            GrantAccessResponse granted = (GrantAccessResponse)service.Execute(ga);
+            service.Execute(ga);
         }
 
         /// <summary>
@@ -919,7 +919,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 IssueSend = true
             };
 
-            var sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+            service.Execute(sendEmailreq);
 
         }
 
@@ -992,7 +992,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 //1. adding to 
                 if (to != null)
                 {
-                    var @lstTo = new List<Entity>();
+                    var lstTo = new List<Entity>();
                     foreach (var cust in to)
                     {
                         Entity e = new Entity("activityparty");
@@ -1001,24 +1001,24 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                         else if (cust is string)
                             e["addressused"] = cust as string;
 
-                        @lstTo.Add(e);
+                        lstTo.Add(e);
                     }
 
-                    email["to"] = @lstTo.ToArray();
+                    email["to"] = lstTo.ToArray();
                 }
 
                 //2.2 adding from if exists
                 if (from != null && from.Length > 0)
                 {
-                    var @lstFrom = new List<Entity>();
+                    var lstFrom = new List<Entity>();
                     foreach (var cust in from)
                     {
                         Entity e = new Entity("activityparty");
                         e["partyid"] = new EntityReference(cust.LogicalName, cust.Id);
-                        @lstFrom.Add(e);
+                        lstFrom.Add(e);
                     }
 
-                    email["from"] = @lstFrom.ToArray();
+                    email["from"] = lstFrom.ToArray();
                 }
 
                 step = "2";
