@@ -64,7 +64,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins
                             {
                                 // Qualifying raises QualifyLead, which triggers the post-qualify
                                 // step that assigns the opportunity to the sales team.
-                                var qualResp = (QualifyLeadResponse)service.Execute(qualReq);
+                                service.Execute(qualReq);
                             }
                             catch (Exception ex)
                             {

@@ -255,18 +255,18 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
 
             // Lines are split into two groups by the subject description text "1" or "2"; lines
             // with any other description appear in neither table.
-            var IKIRDetails = details.Where(x => Util.GetStringAttributeValue(x, "subject.description") == "1").ToList();
+            var riuDetails = details.Where(x => Util.GetStringAttributeValue(x, "subject.description") == "1").ToList();
             // Null amounts count as 0, and the sum is rounded to kopecks before it is split into
             // whole and fractional parts.
-            var IKIRSum = Math.Round(IKIRDetails.Sum(x => Util.GetMoneyAttributeValue(x, "extendedamount") ?? 0), 2);
+            var RIUSum = Math.Round(riuDetails.Sum(x => Util.GetMoneyAttributeValue(x, "extendedamount") ?? 0), 2);
 
             root.Add(CreateMacroNode(
                 "Есть_Продукты_с_темой_РИУ",
-                IKIRDetails.Count > 0 ? "1" : "0"));
+                riuDetails.Count > 0 ? "1" : "0"));
 
             // The book parameters are written only when the first group has lines, so the template
             // must not rely on them otherwise.
-            if (IKIRDetails.Count > 0)
+            if (riuDetails.Count > 0)
             {
                 root.Add(CreateMacroNode("Название", name));
                 root.Add(CreateMacroNode("Количество_страниц", count.HasValue ? count.Value.ToString() : ""));
@@ -280,12 +280,12 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
                 root.Add(CreateMacroNode("Цветность_обложки", coverColorness_str));
                 root.Add(CreateMacroNode("Ламинация_обложки", lamination_str));
 
-                root.Add(CreateMacroNode("Продукты_с_темой_РИУ_сумма_целая_часть", Convert.ToInt32(Math.Truncate(IKIRSum)).ToString()));
+                root.Add(CreateMacroNode("Продукты_с_темой_РИУ_сумма_целая_часть", Convert.ToInt32(Math.Truncate(RIUSum)).ToString()));
                 // Fractional part in hundredths, e.g. 1234.56 gives 1234 and 56; 1234.05 gives 5,
                 // with no leading zero.
-                root.Add(CreateMacroNode("Продукты_с_темой_РИУ_сумма_дробная_часть", Convert.ToInt32((IKIRSum - Math.Truncate(IKIRSum)) * 100).ToString()));
+                root.Add(CreateMacroNode("Продукты_с_темой_РИУ_сумма_дробная_часть", Convert.ToInt32((RIUSum - Math.Truncate(RIUSum)) * 100).ToString()));
 
-                root.Add(GetProductDetatilsTable(IKIRDetails, "1"));
+                root.Add(GetProductDetailsTable(riuDetails, "1"));
             }
 
             var upDetails = details.Where(x => Util.GetStringAttributeValue(x, "subject.description") == "2").ToList();
@@ -297,7 +297,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
             {
                 root.Add(CreateMacroNode("Продукты_с_темой_УпП_сумма_целая_часть", Convert.ToInt32(Math.Truncate(UPSum)).ToString()));
                 root.Add(CreateMacroNode("Продукты_с_темой_УпП_сумма_дробная_часть", Convert.ToInt32((UPSum - Math.Truncate(UPSum)) * 100).ToString()));
-                root.Add(GetProductDetatilsTable(upDetails, "2"));
+                root.Add(GetProductDetailsTable(upDetails, "2"));
             }
 
             return doc;
@@ -307,10 +307,10 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
         /// Each quote line becomes a String element; index is appended to every macro name so the
         /// template can tell the two tables apart.
         /// </summary>
-        private static XElement GetProductDetatilsTable(List<Entity> quoteDeteils, string index)
+        private static XElement GetProductDetailsTable(List<Entity> quoteDetails, string index)
         {
             var table = new XElement("Table");
-            foreach (var d in quoteDeteils)
+            foreach (var d in quoteDetails)
             {
                 var detailString = new XElement("String");
                 var product = Util.GetEntityReferenceAttributeValue(d, "productid");
@@ -427,9 +427,7 @@ namespace Talvotra.Dordavex.CrmSolution.Plugins.Tools
         /// </summary>
         public static bool ExportQuote(Guid quoteId, string connStr, out string error)
         {
-            var step = "";
-
-            step = "создание сервиса";
+            var step = "создание сервиса";
             using (var service = Util.GetService_online())
             {
                 try
